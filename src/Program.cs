@@ -60,6 +60,9 @@ public class Program
                     q.ScheduleJob<ChangesJob>(trigger => trigger.WithIdentity("ChangesJob", "EI")
                         .StartNow()
                         .WithSimpleSchedule(x => x.WithInterval(TimeSpan.FromMinutes(pollInterval)).RepeatForever()));
+
+                    q.ScheduleJob<HourlyJob>(trigger => trigger.WithIdentity("HourlyJob", "EI")
+                        .WithCronSchedule("0 0 * * * ?"));
                 });
 
                 services.AddQuartzHostedService(options =>

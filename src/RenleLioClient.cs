@@ -18,7 +18,7 @@ namespace RenleLio.Aquarius.DataSync
         {
             this.connection = connection;
 
-            client = new HttpClient();
+            client = new HttpClient(new RetryHandler(new HttpClientHandler()));
             client.BaseAddress = new Uri(connection.ApiEndpoint);
             client.Timeout = TimeSpan.FromSeconds(TIMEOUT);
 
@@ -139,6 +139,7 @@ namespace RenleLio.Aquarius.DataSync
                                                         $"&StartTime={queryFrom.ToUniversalTime().ToString("s")}" +
                                                         $"&EndTime={queryTo.ToUniversalTime().ToString("s")}" +
                                                         $"&MaxResultCount={connection.MaxResultCount}");
+                response.EnsureSuccessStatusCode();
 
                 string? result = await response.Content.ReadAsStringAsync();
                 List<TimeSeriesValueResultItem> data = JsonConvert.DeserializeObject<TimeSeriesValueResult>(result)!.Items!;
