@@ -132,7 +132,7 @@ namespace AquariusServer
 	// again whenever its write time changes.
 	public class SeriesData(string path, TimeSpan history)
 	{
-		private readonly DateTimeOffset startHour = new DateTimeOffset(DateTime.UtcNow.Date.AddHours(DateTime.UtcNow.Hour), TimeSpan.Zero);
+		private readonly DateTimeOffset startHour = new DateTimeOffset(DateTime.UtcNow.Ticks / TimeSpan.TicksPerHour * TimeSpan.TicksPerHour, TimeSpan.Zero);
 		private DateTime readWriteTime;
 		private List<Series> series = [];
 
@@ -142,11 +142,12 @@ namespace AquariusServer
 		{
 			lock (this)
 			{
-				if (File.GetLastWriteTimeUtc(path) == readWriteTime) return series;
+				var writeTime = File.GetLastWriteTimeUtc(path);
+				if (writeTime == readWriteTime) return series;
 
-				readWriteTime = File.GetLastWriteTimeUtc(path);
 				var now = DateTime.UtcNow;
 				var read = JsonConvert.DeserializeObject<List<Series>>(File.ReadAllText(path))!;
+				readWriteTime = writeTime;
 				foreach (var s in read)
 				{
 					var before = series.SingleOrDefault(b => b.UniqueId == s.UniqueId)?.Points ?? [];

@@ -20,7 +20,7 @@ namespace RenleLio.Aquarius.DataSync.Tests
 			Assert.Equal(StandIns.SampleIds.Order(), descriptions.Keys.Order());
 			Assert.Equal("RIVER-01", descriptions[StandIns.SampleIds[0]].LocationIdentifier);
 
-			var hour = new DateTimeOffset(DateTime.UtcNow.Date.AddHours(DateTime.UtcNow.Hour), TimeSpan.Zero);
+			var hour = new DateTimeOffset(DateTime.UtcNow.Ticks / TimeSpan.TicksPerHour * TimeSpan.TicksPerHour, TimeSpan.Zero);
 			var points = client.GetData(StandIns.SampleIds[0], hour.AddHours(-10), hour.AddHours(-5));
 
 			Assert.Equal(Enumerable.Range(5, 6).Select(h => hour.AddHours(-h)).Reverse(), points.Select(p => p.Timestamp.DateTimeOffset));
