@@ -15,7 +15,7 @@ namespace RenleLio.Aquarius.DataSync
             var tsv = new TimeSeriesValue()
             {
                 TimeSeriesDescriptionId = tsId,
-                TimeStamp = timeStamp.DateTime.ToUniversalTime(),
+                TimeStamp = timeStamp.UtcDateTime,
                 Period = timeStamp.Hour + 1,
                 Value = value
             };

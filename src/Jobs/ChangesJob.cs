@@ -37,6 +37,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 		public async Task Execute(IJobExecutionContext context)
 		{
 			client = AquariusClient.CreateConnectedClient(aqConfig.HostName, aqConfig.UserName, aqConfig.Password);
+			using var session = client;
 			timeSeries = client.FetchAllSeriesDescriptions(aqConfig.TimeSeries);
 
 			// Instantiate ApiClients
@@ -104,7 +105,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 					var queryTo = currTime.AddHours(-iBatchSizeInHours);
 					Console.WriteLine($"{DateTime.Now} - query from: {queryFrom} to: {queryTo}");
 					var dataPoints = client.GetData(ts.UniqueId, queryFrom, queryTo);
-					var aqData = dataPoints.Select(dp => dp.GetTimeSeriesValue(ts.UniqueId)).ToList();
+					var aqData = dataPoints.Select(dp => dp.GetTimeSeriesValue(ts.UniqueId)).OfType<TimeSeriesValue>().ToList();
 
 					foreach (var apiClient in ppApiClients) {
 						var apiData = await apiClient.GetData(ts.UniqueId, queryFrom.DateTime.AddHours(-1), queryTo.DateTime.AddHours(-1));
@@ -156,7 +157,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 				var hours_72 = DateTimeOffset.Now.AddHours(-72);
 				var now = DateTimeOffset.Now;
 				var dataPoints = client.GetData(ts.UniqueId, hours_72, now);
-				var aqData = dataPoints.Select(dp => dp.GetTimeSeriesValue(ts.UniqueId)).ToList();
+				var aqData = dataPoints.Select(dp => dp.GetTimeSeriesValue(ts.UniqueId)).OfType<TimeSeriesValue>().ToList();
 
 				foreach (var apiClient in ppApiClients) {
 					var apiData = await apiClient.GetData(ts.UniqueId, hours_72.DateTime.AddHours(-1), now.DateTime.AddHours(-1));

@@ -43,6 +43,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 				url: aqConfig.HostName,
 				username: aqConfig.UserName,
 				password: aqConfig.Password);
+			using var session = client;
 
 			timeSeries = client.FetchAllSeriesDescriptions(aqConfig.TimeSeries);
 
@@ -58,7 +59,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 
 				var dataPoints = client.GetData(ts.UniqueId, queryFrom, queryTo);
 
-				var aqData = dataPoints.Select(dp => dp.GetTimeSeriesValue(ts.UniqueId)).ToList();
+				var aqData = dataPoints.Select(dp => dp.GetTimeSeriesValue(ts.UniqueId)).OfType<TimeSeriesValue>().ToList();
 
 				foreach (var ppClient in ppApiClients)
 				{

@@ -1,13 +1,13 @@
 /*
  * Stand-in for the Aquarius client SDK: signs in to an Aquarius server with a user name and
  * password and hands out the Publish service client, which sends the session token with every
- * request.
+ * request. Disposing the client ends its session.
  */
 using ServiceStack;
 
 namespace Aquarius.TimeSeries.Client
 {
-	public interface IAquariusClient
+	public interface IAquariusClient : IDisposable
 	{
 		JsonServiceClient Publish { get; }
 
@@ -16,12 +16,14 @@ namespace Aquarius.TimeSeries.Client
 
 	public class AquariusClient : IAquariusClient
 	{
+		private readonly string url;
 		private readonly string sessionToken;
 
 		public JsonServiceClient Publish { get; }
 
 		private AquariusClient(string url, string sessionToken)
 		{
+			this.url = url;
 			this.sessionToken = sessionToken;
 			Publish = new JsonServiceClient(url.TrimEnd('/') + "/Publish", sessionToken);
 		}
@@ -37,6 +39,13 @@ namespace Aquarius.TimeSeries.Client
 		public JsonServiceClient CloneAuthenticatedClientWithOverrideMethod(JsonServiceClient serviceClient, string method)
 		{
 			return new JsonServiceClient(serviceClient.BaseUrl, sessionToken, method);
+		}
+
+		public void Dispose()
+		{
+			using var sessionClient = new JsonServiceClient(url, sessionToken);
+			sessionClient.Send<string>(HttpMethod.Delete.Method, "session", null);
+			Publish.Dispose();
 		}
 	}
 }

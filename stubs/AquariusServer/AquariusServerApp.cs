@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Aquarius time-series server. It signs users in from its UserName and Password
- * settings and answers the Publish requests of the client SDK stand-in (series descriptions,
- * corrected points, changed series) from the JSON file named by its DataFile setting.
+ * settings, signs them out again, and answers the Publish requests of the client SDK stand-in
+ * (series descriptions, corrected points, changed series) from the JSON file named by its
+ * DataFile setting.
  */
 using Aquarius.TimeSeries.Client.ServiceModels.Publish;
 using Newtonsoft.Json;
@@ -43,6 +44,11 @@ namespace AquariusServer
 				var token = Guid.NewGuid().ToString("N");
 				lock (sessions) sessions.Add(token);
 				return Json(token);
+			});
+
+			app.MapDelete("/session", (HttpRequest request) =>
+			{
+				lock (sessions) return sessions.Remove(request.Headers["X-Authentication-Token"].ToString()) ? Results.Ok() : Results.StatusCode(401);
 			});
 
 			app.MapGet("/Publish/TimeSeriesDescriptionListByUniqueId", async (HttpRequest request) =>

@@ -38,6 +38,9 @@ namespace RenleLio.Aquarius.DataSync.Tests
 			var last = Point(0, 2.0).GetTimeSeriesValue(id)!;
 			Assert.Equal((new DateTime(2026, 12, 17, 23, 0, 0), 24), (last.TimeStamp, last.Period));
 
+			var east = new TimeSeriesPoint { Timestamp = { DateTimeOffset = new DateTimeOffset(2026, 12, 18, 3, 0, 0, TimeSpan.FromHours(2)) }, Value = { Numeric = 1.0 } }.GetTimeSeriesValue(id)!;
+			Assert.Equal((new DateTime(2026, 12, 18, 0, 0, 0), 3), (east.TimeStamp, east.Period));
+
 			Assert.Null(Point(3, double.NaN).GetTimeSeriesValue(id));
 		}
 	}

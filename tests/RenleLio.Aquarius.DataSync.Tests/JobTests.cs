@@ -81,24 +81,43 @@ namespace RenleLio.Aquarius.DataSync.Tests
 		[Fact]
 		public async Task HourlyJob_inserts_missing_points_and_updates_a_changed_one()
 		{
-			await using var aquarius = await StandIns.Aquarius(StandIns.SampleData);
+			// Runs twice, west of UTC, with a NaN point, and counts Aquarius sign-ins less sign-outs.
+			using var zone = new LocalZone("Etc/GMT+7");
+			var dataFile = Path.GetTempFileName();
+			var data = JArray.Parse(File.ReadAllText(StandIns.SampleData));
+			data[1]["Points"]![2]![1] = double.NaN;
+			File.WriteAllText(dataFile, data.ToString());
+			var sessions = 0;
+			await using var aquarius = await StandIns.Aquarius(dataFile, app => app.Use(async (context, next) =>
+			{
+				await next();
+				if (context.Request.Path == "/session" && context.Response.StatusCode == 200) sessions += context.Request.Method == "POST" ? 1 : -1;
+			}));
 			await using var api = await StandIns.ReportingApi();
 			var id = StandIns.SampleIds[1];
 			var client = new RenleLioClient(StandIns.Connection(api));
 			var now = DateTime.Now;
-			var aqData = AquariusClient.CreateConnectedClient(aquarius.Urls.Single(), "aquser", "aqpass")
-				.GetData(id, now.AddHours(-24), now).Select(p => p.GetTimeSeriesValue(id)!).ToList();
+			List<TimeSeriesValue> aqData;
+			using (var aquariusClient = AquariusClient.CreateConnectedClient(aquarius.Urls.Single(), "aquser", "aqpass"))
+			{
+				aqData = aquariusClient.GetData(id, now.AddHours(-24), now).Select(p => p.GetTimeSeriesValue(id)).OfType<TimeSeriesValue>().ToList();
+			}
 			var stale = new TimeSeriesValue { TimeSeriesDescriptionId = id, TimeStamp = aqData[5].TimeStamp, Period = aqData[5].Period, Value = aqData[5].Value + 1 };
 			await client.Insert(new TimeSeriesValueInsert(stale));
 			var staleId = (await ApiRows(api, id)).Single().Id;
 
 			using var host = await StartHost(aquarius, [api], pauseChangesJob: true);
-			await host.Scheduler.TriggerJob(HourlyJobKey);
-			await host.Jobs.Ran();
+			for (var run = 0; run < 2; run++)
+			{
+				await host.Scheduler.TriggerJob(HourlyJobKey);
+				await host.Jobs.Ran();
+			}
 
 			var rows = await ApiRows(api, id);
+			Assert.Equal(23, aqData.Count);
 			Assert.Equal(aqData.Select(v => (v.TimeStamp, v.Value)), rows.Select(r => (r.TimeStamp, r.Value)));
 			Assert.Equal(staleId, rows[5].Id);
+			Assert.Equal(0, sessions);
 		}
 
 		[Fact]
@@ -186,6 +205,24 @@ namespace RenleLio.Aquarius.DataSync.Tests
 				error = jobException;
 				done.Release();
 				return Task.CompletedTask;
+			}
+		}
+
+		// Sets the machine's local time zone for a test, and back when disposed.
+		sealed class LocalZone : IDisposable
+		{
+			readonly string? before = System.Environment.GetEnvironmentVariable("TZ");
+
+			public LocalZone(string zone)
+			{
+				System.Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
+
+			public void Dispose()
+			{
+				System.Environment.SetEnvironmentVariable("TZ", before);
+				TimeZoneInfo.ClearCachedData();
 			}
 		}
 

@@ -15,9 +15,11 @@ namespace RenleLio.Aquarius.DataSync.Tests
 
 		public static readonly List<Guid> SampleIds = JArray.Parse(File.ReadAllText(SampleData)).Select(s => (Guid)s["UniqueId"]!).ToList();
 
-		public static Task<WebApplication> Aquarius(string dataFile)
+		public static Task<WebApplication> Aquarius(string dataFile, Action<WebApplication>? setUp = null)
 		{
-			return Start(AquariusServerApp.Build(["--DataFile", dataFile, "--UserName", "aquser", "--Password", "aqpass", .. Loopback]));
+			var app = AquariusServerApp.Build(["--DataFile", dataFile, "--UserName", "aquser", "--Password", "aqpass", .. Loopback]);
+			setUp?.Invoke(app);
+			return Start(app);
 		}
 
 		public static Task<WebApplication> ReportingApi()
