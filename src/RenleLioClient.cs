@@ -54,7 +54,7 @@ namespace RenleLio.Aquarius.DataSync
             }
         }
 
-        public async Task Insert(TimeSeriesValueInsert tsv)
+        public async Task<bool> Insert(TimeSeriesValueInsert tsv)
         {
             StringContent content = new StringContent(
                 JsonConvert.SerializeObject(tsv), Encoding.UTF8, "application/json");
@@ -64,18 +64,21 @@ namespace RenleLio.Aquarius.DataSync
                                     $"{connection.ApiEndpoint}api/app/time-series", content);
 
                 response.EnsureSuccessStatusCode();
+                return true;
             }
             catch (TaskCanceledException e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
         }
 
-        public async Task InsertBatch(TimeSeriesValueInsert[] vals)
+        public async Task<bool> InsertBatch(TimeSeriesValueInsert[] vals)
         {
             var content = new StringContent(
                 JsonConvert.SerializeObject(vals), Encoding.UTF8, "application/json");
@@ -85,14 +88,16 @@ namespace RenleLio.Aquarius.DataSync
                                 $"{connection.ApiEndpoint}api/app/time-series/batch", content);
 
                 response.EnsureSuccessStatusCode();
+                return true;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
         }
 
-        public async Task Update(TimeSeriesValueUpdate tsv)
+        public async Task<bool> Update(TimeSeriesValueUpdate tsv)
         {
             StringContent content = new StringContent(
                 JsonConvert.SerializeObject(tsv), Encoding.UTF8, "application/json");
@@ -102,18 +107,21 @@ namespace RenleLio.Aquarius.DataSync
                                         $"{connection.ApiEndpoint}api/app/time-series", content);
 
                 response.EnsureSuccessStatusCode();
+                return true;
             }
             catch (TaskCanceledException e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
         }
 
-        public async Task UpdateBatch(TimeSeriesValueUpdate[] vals)
+        public async Task<bool> UpdateBatch(TimeSeriesValueUpdate[] vals)
         {
             var content = new StringContent(
                 JsonConvert.SerializeObject(vals), Encoding.UTF8, "application/json");
@@ -124,10 +132,12 @@ namespace RenleLio.Aquarius.DataSync
 
 
                 response.EnsureSuccessStatusCode();
+                return true;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
         }
 

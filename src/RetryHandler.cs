@@ -13,6 +13,7 @@ namespace RenleLio.Aquarius.DataSync
             HttpResponseMessage? response = null;
             for (int i = 0; i < MaxRetries; i++)
             {
+                response?.Dispose();
                 response = await base.SendAsync(request, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {

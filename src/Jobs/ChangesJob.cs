@@ -112,6 +112,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 
 						if (apiData != null)
                         {
+							bool written = true;
 
 							//Insert data that is returned by Aquarius, but isn't in the data returned by Signal
 							var newValues = aqData.Except(apiData, new TimeSeriesEqualityComparer());
@@ -119,7 +120,7 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 							if (newValuesToInsert.Count() > 0)
 							{
 								Console.WriteLine($"{DateTime.Now} - Trying to insert: {newValuesToInsert.Count()} rows");
-								await apiClient.InsertBatch(newValuesToInsert);
+								written = await apiClient.InsertBatch(newValuesToInsert);
 							}
 
 							var updatedValues = aqData.Join(apiData,
@@ -137,10 +138,10 @@ namespace RenleLio.Aquarius.DataSync.Jobs
 							if (updatedValuesToInsert.Count() > 0)
 							{
 								Console.WriteLine($"{DateTime.Now} - Trying to update: {updatedValuesToInsert.Count()} rows");
-								await apiClient.UpdateBatch(updatedValuesToInsert);
+								written &= await apiClient.UpdateBatch(updatedValuesToInsert);
 							}
 
-	                        completeCount++;
+	                        if (written) completeCount++;
 						}
 					}
 				}
