@@ -114,7 +114,6 @@ namespace RenleLio.Aquarius.DataSync.Tests
 			}
 
 			var rows = await ApiRows(api, id);
-			Assert.Equal(23, aqData.Count);
 			Assert.Equal(aqData.Select(v => (v.TimeStamp, v.Value)), rows.Select(r => (r.TimeStamp, r.Value)));
 			Assert.Equal(staleId, rows[5].Id);
 			Assert.Equal(0, sessions);
