@@ -4,7 +4,7 @@ using ServiceStack;
 
 namespace RenleLio.Aquarius.DataSync
 {
-    static public class AqueriusClientExtensions
+    static public class AquariusClientExtensions
     {
         public static List<TimeSeriesPoint> GetData(this IAquariusClient client, Guid tsId, DateTimeOffset queryFrom,
             DateTimeOffset queryTo)
