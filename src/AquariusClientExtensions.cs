@@ -40,7 +40,7 @@ namespace RenleLio.Aquarius.DataSync
 
                     if (response?.TimeSeriesDescriptions == null) continue;
 
-                    foreach (var description in response?.TimeSeriesDescriptions!)
+                    foreach (var description in response.TimeSeriesDescriptions)
                     {
                         allDescriptions.Add(description.UniqueId, description);
                     }

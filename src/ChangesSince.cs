@@ -10,7 +10,7 @@ namespace RenleLio.Aquarius.DataSync
 
         private Dictionary<Guid, DateTime> state { get; set; } = new Dictionary<Guid, DateTime>();
 
-        public ChangesSince(IOptions<RenleLio.Aquarius.DataSync.Config.AquariusConfiguration> aqConfig)
+        public ChangesSince(IOptions<AquariusConfiguration> aqConfig)
         {
             statePath = aqConfig.Value.ChangesSinceStatePath;
             Load();

@@ -152,9 +152,7 @@ namespace RenleLio.Aquarius.DataSync
                 response.EnsureSuccessStatusCode();
 
                 string? result = await response.Content.ReadAsStringAsync();
-                List<TimeSeriesValueResultItem> data = JsonConvert.DeserializeObject<TimeSeriesValueResult>(result)!.Items!;
-
-                return data;
+                return JsonConvert.DeserializeObject<TimeSeriesValueResult>(result)!.Items;
             }
             catch (Exception e)
             {

@@ -12,15 +12,13 @@ namespace RenleLio.Aquarius.DataSync
 
             if (double.IsNaN(value)) return null;
 
-            var tsv = new TimeSeriesValue()
+            return new TimeSeriesValue()
             {
                 TimeSeriesDescriptionId = tsId,
                 TimeStamp = timeStamp.UtcDateTime,
                 Period = timeStamp.Hour + 1,
                 Value = value
             };
-
-            return tsv;
         }
     }
 }
